@@ -485,6 +485,15 @@ namespace UIInterface
 			this.parentForm = null;
 			this.formResult = System.Windows.Forms.DialogResult.None;
 		}
+		/// <summary>
+		/// The procedure a form thread runs: builds the form with the creator it holds and shows it
+		/// modally, keeping the DialogResult in formResult.
+		/// </summary>
+		public void ShowForm ()
+		{
+			System.Windows.Forms.Form form = (formCreator != null) ? formCreator () : formCreatorWithParent (parentForm);
+			this.formResult = form.ShowDialog ();
+		}
 	};
 
 	abstract class ShowWindowHandlerBase
@@ -508,6 +517,18 @@ namespace UIInterface
 		public virtual System.Windows.Forms.Form CreatorWithParent (System.Windows.Forms.Form parentForm)
 		{
 			return null;
+		}
+		/// <summary>
+		/// Without a parent window: the dialog runs on a new STA thread, and this waits for it.
+		/// </summary>
+		public System.Windows.Forms.DialogResult ShowWindow ()
+		{
+			FormThreadObject formThread = new FormThreadObject (this.Creator);
+			System.Threading.Thread thread = new System.Threading.Thread (formThread.ShowForm);
+			thread.SetApartmentState (System.Threading.ApartmentState.STA);
+			thread.Start ();
+			thread.Join ();
+			return formThread.formResult;
 		}
 		public unsafe System.Windows.Forms.DialogResult ShowWindowWithParent (void* parentWindow)
 		{
@@ -548,6 +569,14 @@ namespace UIInterface
 	class DoUnifiedLoginHandler : ShowWindowHandlerBase
 	{
 		public BIMxLogin.UnifiedLoginWindow wnd;
+
+		public unsafe DoUnifiedLoginHandler (LoginHandler* loginHandler, std.h* url, std.h* urlResponse, std.h* email)
+		{
+			this.loginHandler = loginHandler;
+			this.urlManaged = BIMxLogin.ManagedCommon.ConvertNativeUTF8ToString (url);
+			this.urlResponse = BIMxLogin.ManagedCommon.ConvertNativeUTF8ToString (urlResponse);
+			this.emailManaged = BIMxLogin.ManagedCommon.ConvertNativeUTF8ToString (email);
+		}
 
 		public override unsafe System.Windows.Forms.Form Creator ()
 		{
@@ -884,7 +913,7 @@ unsafe struct IUnknown
 [System.Runtime.CompilerServices.NativeCppClass]
 [Microsoft.VisualC.DebugInfoInPDB]
 [Microsoft.VisualC.MiscellaneousBits (64)]
-public unsafe struct LoginHandler
+public unsafe partial struct LoginHandler
 {
 	private long alignment;
 }
