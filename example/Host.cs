@@ -4,10 +4,10 @@ using System;
 using System.Runtime.InteropServices;
 using System.Text;
 
-static class Host
+public static class Host
 {
 	// A native UTF-8 string, as the host's own code builds one.
-	unsafe static std.h NativeString (string text)
+	public unsafe static std.h NativeString (string text)
 	{
 		byte [] bytes = Encoding.UTF8.GetBytes (text);
 		std.h str = new std.h ();
