@@ -36,7 +36,8 @@ namespace Mono.WebKit
 			string text;
 			try {
 				for (int hops = 0; ; hops++) {
-					Raise (() => LoadStarted?.Invoke (this, new LoadStartedEventArgs (url, "")));
+					string address = url;
+					Raise (() => LoadStarted?.Invoke (this, new LoadStartedEventArgs (address, "")));
 					HttpWebRequest request = (HttpWebRequest)WebRequest.Create (url);
 					request.AllowAutoRedirect = false;
 					request.CookieContainer = BrowserStore.Cookies;
