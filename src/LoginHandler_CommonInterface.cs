@@ -37,7 +37,8 @@ namespace BIMxLogin
 			if (img != null) {
 				try {
 					MemoryStream dataStream = new MemoryStream ();
-					(new Bitmap (img)).Save (dataStream, System.Drawing.Imaging.ImageFormat.Png);
+					using (Bitmap bitmap = new Bitmap (img))
+						bitmap.Save (dataStream, System.Drawing.Imaging.ImageFormat.Png);
 					byte [] imgArr = dataStream.ToArray ();
 					int size = imgArr.Length;
 					if (size <= 0) {
