@@ -7,10 +7,10 @@ using System.Text;
 public static class Host
 {
 	// A native UTF-8 string, as the host's own code builds one.
-	public unsafe static std.h NativeString (string text)
+	public unsafe static std.basic_string NativeString (string text)
 	{
 		byte [] bytes = Encoding.UTF8.GetBytes (text);
-		std.h str = new std.h ();
+		std.basic_string str = new std.basic_string ();
 		str.data = (byte*)Marshal.AllocHGlobal (bytes.Length + 1);
 		str.size = (ulong)bytes.Length;
 		Marshal.Copy (bytes, 0, (IntPtr)str.data, bytes.Length);
@@ -21,7 +21,7 @@ public static class Host
 	unsafe static void Main (string [] args)
 	{
 		System.Windows.Forms.Form parent = new System.Windows.Forms.Form ();
-		std.h url = NativeString (args [0]), urlResponse = NativeString (args [1]), email = NativeString (args.Length > 2 ? args [2] : "");
+		std.basic_string url = NativeString (args [0]), urlResponse = NativeString (args [1]), email = NativeString (args.Length > 2 ? args [2] : "");
 		LoginHandler loginHandler = new LoginHandler ();
 		using (BIMxLogin.ManagedCommon.NativeReference parentWindow = BIMxLogin.ManagedCommon.ConvertObjectToVoidPtr (parent)) {
 			Console.WriteLine (LoginHandler.DoUnifiedLogin (&loginHandler, parentWindow.ptr, &url, &urlResponse, &email));

@@ -73,7 +73,7 @@ public unsafe partial struct LoginHandler
 	/// parentWindow is the ptr of a NativeReference that wraps the host's Form, or null; then the
 	/// dialog runs on a thread of its own.
 	/// </summary>
-	public static UIInterface.AccountLoginResultCode DoUnifiedLogin (LoginHandler* loginHandler, void* parentWindow, std.h* url, std.h* urlResponse, std.h* email)
+	public static UIInterface.AccountLoginResultCode DoUnifiedLogin (LoginHandler* loginHandler, void* parentWindow, std.basic_string* url, std.basic_string* urlResponse, std.basic_string* email)
 	{
 		UIInterface.DoUnifiedLoginHandler handler = new UIInterface.DoUnifiedLoginHandler (loginHandler, url, urlResponse, email);
 		if (parentWindow != null) {

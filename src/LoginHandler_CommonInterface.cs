@@ -31,9 +31,9 @@ namespace BIMxLogin
 			return Image.FromStream (stream, true, true);
 		}
 
-		public unsafe static void ConvertToNativeImage (System.Drawing.Image img, std.g* data)
+		public unsafe static void ConvertToNativeImage (System.Drawing.Image img, std.vector* data)
 		{
-			Module1.fl (data);
+			Module1.VectorClear (data);
 			if (img != null) {
 				try {
 					MemoryStream dataStream = new MemoryStream ();
@@ -42,15 +42,15 @@ namespace BIMxLogin
 					byte [] imgArr = dataStream.ToArray ();
 					int size = imgArr.Length;
 					if (size <= 0) {
-						Module1.fl (data);
+						Module1.VectorClear (data);
 						return; 
 					}
-					Module1.fi (data, (ulong)size);
-					IntPtr dataPtr = new IntPtr (Module1.fk (data, 0));
-					Marshal.Copy (imgArr, 0, dataPtr, (int)Module1.fj (data));
+					Module1.VectorResize (data, (ulong)size);
+					IntPtr dataPtr = new IntPtr (Module1.VectorAt (data, 0));
+					Marshal.Copy (imgArr, 0, dataPtr, (int)Module1.VectorSize (data));
 				} catch (Exception ex) {
 					string errMsg = ex.Message;
-					Module1.fl (data);
+					Module1.VectorClear (data);
 				}
 			}
 		}
@@ -131,15 +131,15 @@ namespace BIMxLogin
 		/// Returns "" both for an empty native string and for any failure, so callers cannot tell
 		/// the two apart.
 		/// </summary>
-		public unsafe static string ConvertNativeUTF8ToString (std.h* str)
+		public unsafe static string ConvertNativeUTF8ToString (std.basic_string* str)
 		{
 			try {
-				if (Module1.fe (str))
+				if (Module1.StringIsEmpty (str))
 					return "";
 				UTF8Encoding enc = new UTF8Encoding ();
-				int size = (int)Module1.fd (str);
+				int size = (int)Module1.StringSize (str);
 				byte [] bytes = new byte [size];
-				IntPtr intPtr = new IntPtr (Module1.fb (str, 0));
+				IntPtr intPtr = new IntPtr (Module1.StringAt (str, 0));
 				Marshal.Copy (intPtr, bytes, 0, size);
 				// The default UTF8Encoding does not throw on invalid bytes; it replaces them with
 				// U+FFFD.
@@ -160,7 +160,7 @@ namespace BIMxLogin
 			} catch (Exception) {
 			}
 		}
-		public unsafe static void StartURL (std.h* url)
+		public unsafe static void StartURL (std.basic_string* url)
 		{
 			try {
 				System.Diagnostics.Process.Start (ManagedCommon.ConvertNativeUTF8ToString (url));
@@ -571,7 +571,7 @@ namespace UIInterface
 	{
 		public BIMxLogin.UnifiedLoginWindow wnd;
 
-		public unsafe DoUnifiedLoginHandler (LoginHandler* loginHandler, std.h* url, std.h* urlResponse, std.h* email)
+		public unsafe DoUnifiedLoginHandler (LoginHandler* loginHandler, std.basic_string* url, std.basic_string* urlResponse, std.basic_string* email)
 		{
 			this.loginHandler = loginHandler;
 			this.urlManaged = BIMxLogin.ManagedCommon.ConvertNativeUTF8ToString (url);
@@ -636,19 +636,19 @@ namespace std
 		[System.Runtime.CompilerServices.SpecialName]
 		public static void Assign (NativeBuffer* target, NativeBuffer* source)
 		{
-			Module1.fg (target, source);
+			Module1.BufferAssign (target, source);
 		}
 
 		[System.Runtime.CompilerServices.SpecialName]
 		public static void Release (NativeBuffer* buffer)
 		{
-			Module1.fh (buffer);
+			Module1.BufferRelease (buffer);
 		}
 	}
 }
 
 
-namespace b
+namespace CrtImplementationDetails
 {
 	[Serializable]
 	unsafe class ModuleLoadException : Exception
@@ -668,7 +668,7 @@ namespace b
 	}
 }
 
-namespace b
+namespace CrtImplementationDetails
 {
 	[Serializable]
 	class ModuleLoadExceptionHandlerException : ModuleLoadException
@@ -740,7 +740,7 @@ namespace b
 	}
 }
 
-namespace b
+namespace CrtImplementationDetails
 {
 	/// <summary>
 	/// A stack of handlers that run on DomainUnload and ProcessExit. Stack enumeration is LIFO, so
@@ -993,7 +993,7 @@ unsafe struct NativePointerBlock8
 {
 	private long alignment;
 }
-namespace b
+namespace CrtImplementationDetails
 {
 	[StructLayout (LayoutKind.Sequential, Size = 8)]
 	[Microsoft.VisualC.DebugInfoInPDB]

@@ -1,8 +1,8 @@
 // Stand-in for the native layer of the mixed native/managed build: the C++ module's functions
-// (Module1) that the managed code calls, and the std::string (std.h) and std::vector<unsigned char>
-// (std.g) that it hands over. No native code can be had in this build, so this is plain C#; the bytes
-// are kept in unmanaged memory (Marshal.AllocHGlobal) so that the addresses the helpers copy to and
-// from stay valid. The three cache functions act on BrowserStore, the stand-in browser's store.
+// (Module1) that the managed code calls, and the std::string (std.basic_string) and
+// std::vector<unsigned char> (std.vector) that it hands over. No native code can be had in this build,
+// so this is plain C#; the bytes are kept in unmanaged memory (Marshal.AllocHGlobal) so that the
+// addresses the helpers copy to and from stay valid. The three cache functions act on BrowserStore, the stand-in browser's store.
 using System;
 using System.Runtime.InteropServices;
 
@@ -11,7 +11,7 @@ namespace std
 	/// <summary>
 	/// A native UTF-8 string: size bytes at data, with no terminator counted.
 	/// </summary>
-	public unsafe struct h
+	public unsafe struct basic_string
 	{
 		public byte* data;
 		public ulong size;
@@ -20,7 +20,7 @@ namespace std
 	/// <summary>
 	/// A native byte vector: size bytes at data.
 	/// </summary>
-	public unsafe struct g
+	public unsafe struct vector
 	{
 		public byte* data;
 		public ulong size;
@@ -29,15 +29,15 @@ namespace std
 
 unsafe static class Module1
 {
-	internal static bool fe (std.h* str)
+	internal static bool StringIsEmpty (std.basic_string* str)
 	{
 		return str->size == 0;
 	}
-	internal static ulong fd (std.h* str)
+	internal static ulong StringSize (std.basic_string* str)
 	{
 		return str->size;
 	}
-	internal static byte* fb (std.h* str, ulong index)
+	internal static byte* StringAt (std.basic_string* str, ulong index)
 	{
 		return str->data + index;
 	}
@@ -45,26 +45,26 @@ unsafe static class Module1
 	/// <summary>
 	/// Resizes to size bytes, keeping the bytes that fit and zeroing the new ones.
 	/// </summary>
-	internal static void fi (std.g* vector, ulong size)
+	internal static void VectorResize (std.vector* vector, ulong size)
 	{
 		byte* data = (byte*)Marshal.AllocHGlobal ((IntPtr)(long)Math.Max (size, 1UL));
 		ulong kept = Math.Min (vector->size, size);
 		Buffer.MemoryCopy (vector->data, data, size, kept);
 		for (ulong i = kept; i < size; i++)
 			data [i] = 0;
-		fl (vector);
+		VectorClear (vector);
 		vector->data = data;
 		vector->size = size;
 	}
-	internal static ulong fj (std.g* vector)
+	internal static ulong VectorSize (std.vector* vector)
 	{
 		return vector->size;
 	}
-	internal static byte* fk (std.g* vector, ulong index)
+	internal static byte* VectorAt (std.vector* vector, ulong index)
 	{
 		return vector->data + index;
 	}
-	internal static void fl (std.g* vector)
+	internal static void VectorClear (std.vector* vector)
 	{
 		if (vector->data != null)
 			Marshal.FreeHGlobal ((IntPtr)vector->data);
@@ -72,19 +72,19 @@ unsafe static class Module1
 		vector->size = 0;
 	}
 
-	// A NativeBuffer holds its bytes as a std.g at its start.
-	internal static void fg (std.NativeBuffer* target, std.NativeBuffer* source)
+	// A NativeBuffer holds its bytes as a std.vector at its start.
+	internal static void BufferAssign (std.NativeBuffer* target, std.NativeBuffer* source)
 	{
 		if (target == source)
 			return;
-		std.g* from = (std.g*)source;
-		fl ((std.g*)target);
-		fi ((std.g*)target, from->size);
-		Buffer.MemoryCopy (from->data, ((std.g*)target)->data, from->size, from->size);
+		std.vector* from = (std.vector*)source;
+		VectorClear ((std.vector*)target);
+		VectorResize ((std.vector*)target, from->size);
+		Buffer.MemoryCopy (from->data, ((std.vector*)target)->data, from->size, from->size);
 	}
-	internal static void fh (std.NativeBuffer* buffer)
+	internal static void BufferRelease (std.NativeBuffer* buffer)
 	{
-		fl ((std.g*)buffer);
+		VectorClear ((std.vector*)buffer);
 	}
 
 	// The stand-in browser keeps no cached pages, so there are no cache groups or cached URLs to drop.

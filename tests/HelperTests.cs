@@ -14,14 +14,14 @@ public unsafe class HelperTests
 	{
 		Bitmap bitmap = new Bitmap (3, 2);
 		bitmap.SetPixel (2, 1, Color.FromArgb (255, 10, 200, 30));
-		std.g bytes = new std.g ();
+		std.vector bytes = new std.vector ();
 		ManagedCommon.ConvertToNativeImage (bitmap, &bytes);
-		Bitmap back = (Bitmap)ManagedCommon.ConvertFromNativeImage (Module1.fk (&bytes, 0), (int)Module1.fj (&bytes));
+		Bitmap back = (Bitmap)ManagedCommon.ConvertFromNativeImage (Module1.VectorAt (&bytes, 0), (int)Module1.VectorSize (&bytes));
 		Assert.Equal (new Size (3, 2), back.Size);
 		Assert.Equal (Color.FromArgb (255, 10, 200, 30), back.GetPixel (2, 1));
 
 		ManagedCommon.ConvertToNativeImage (null, &bytes);
-		Assert.Equal (0UL, Module1.fj (&bytes));
+		Assert.Equal (0UL, Module1.VectorSize (&bytes));
 	}
 
 	[Fact]
@@ -35,9 +35,9 @@ public unsafe class HelperTests
 	[Fact]
 	public void NativeUTF8StringIsRead ()
 	{
-		std.h str = Host.NativeString ("Grüße, 東京");
+		std.basic_string str = Host.NativeString ("Grüße, 東京");
 		Assert.Equal ("Grüße, 東京", ManagedCommon.ConvertNativeUTF8ToString (&str));
-		std.h empty = new std.h ();
+		std.basic_string empty = new std.basic_string ();
 		Assert.Equal ("", ManagedCommon.ConvertNativeUTF8ToString (&empty));
 	}
 
@@ -65,28 +65,28 @@ public unsafe class HelperTests
 	public void NativeBufferAssignCopiesAndReleaseEmpties ()
 	{
 		std.NativeBuffer source = new std.NativeBuffer (), target = new std.NativeBuffer ();
-		Module1.fi ((std.g*)&source, 2);
-		*Module1.fk ((std.g*)&source, 1) = 7;
+		Module1.VectorResize ((std.vector*)&source, 2);
+		*Module1.VectorAt ((std.vector*)&source, 1) = 7;
 		std.NativeBuffer.Assign (&target, &source);
-		*Module1.fk ((std.g*)&source, 1) = 8;
-		Assert.Equal (2UL, Module1.fj ((std.g*)&target));
-		Assert.Equal (7, *Module1.fk ((std.g*)&target, 1));
+		*Module1.VectorAt ((std.vector*)&source, 1) = 8;
+		Assert.Equal (2UL, Module1.VectorSize ((std.vector*)&target));
+		Assert.Equal (7, *Module1.VectorAt ((std.vector*)&target, 1));
 		std.NativeBuffer.Release (&target);
-		Assert.Equal (0UL, Module1.fj ((std.g*)&target));
+		Assert.Equal (0UL, Module1.VectorSize ((std.vector*)&target));
 	}
 
 	[Fact]
 	public void ModuleLoadExceptionTextAndSerialization ()
 	{
-		b.ModuleLoadExceptionHandlerException ex = new b.ModuleLoadExceptionHandlerException ("load failed", new InvalidOperationException ("primary"), new ArgumentException ("nested"));
+		CrtImplementationDetails.ModuleLoadExceptionHandlerException ex = new CrtImplementationDetails.ModuleLoadExceptionHandlerException ("load failed", new InvalidOperationException ("primary"), new ArgumentException ("nested"));
 		string text = ex.ToString ();
-		Assert.Contains ("b.ModuleLoadExceptionHandlerException: load failed\n--- Start of primary exception ---\nSystem.InvalidOperationException: primary", text);
+		Assert.Contains ("CrtImplementationDetails.ModuleLoadExceptionHandlerException: load failed\n--- Start of primary exception ---\nSystem.InvalidOperationException: primary", text);
 		Assert.Contains ("--- Start of nested exception ---\nSystem.ArgumentException: nested\n--- End of nested exception ---", text);
 
 		MemoryStream stream = new MemoryStream ();
 		new BinaryFormatter ().Serialize (stream, ex);
 		stream.Position = 0;
-		b.ModuleLoadExceptionHandlerException back = (b.ModuleLoadExceptionHandlerException)new BinaryFormatter ().Deserialize (stream);
+		CrtImplementationDetails.ModuleLoadExceptionHandlerException back = (CrtImplementationDetails.ModuleLoadExceptionHandlerException)new BinaryFormatter ().Deserialize (stream);
 		Assert.Equal ("nested", back.NestedException.Message);
 		Assert.Equal ("primary", back.InnerException.Message);
 	}
@@ -95,10 +95,10 @@ public unsafe class HelperTests
 	public void ModuleUninitializerRunsHandlersLastInFirstOut ()
 	{
 		List<string> order = new List<string> ();
-		b.ModuleUninitializer uninitializer = b.ModuleUninitializer._ModuleUninitializer;
+		CrtImplementationDetails.ModuleUninitializer uninitializer = CrtImplementationDetails.ModuleUninitializer._ModuleUninitializer;
 		uninitializer.AddHandler ((s, e) => order.Add ("first"));
 		uninitializer.AddHandler ((s, e) => order.Add ("second"));
-		typeof (b.ModuleUninitializer).GetMethod ("SingletonDomainUnload", BindingFlags.NonPublic | BindingFlags.Instance).Invoke (uninitializer, new object [] { null, EventArgs.Empty });
+		typeof (CrtImplementationDetails.ModuleUninitializer).GetMethod ("SingletonDomainUnload", BindingFlags.NonPublic | BindingFlags.Instance).Invoke (uninitializer, new object [] { null, EventArgs.Empty });
 		Assert.Equal (new [] { "second", "first" }, order.GetRange (order.Count - 2, 2));
 	}
 }

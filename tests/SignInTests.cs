@@ -22,7 +22,7 @@ public unsafe class SignInTests
 
 	static AccountLoginResultCode SignIn (string email, Form parent)
 	{
-		std.h url = Host.NativeString (SignInUrl), urlResponse = Host.NativeString (ResponseUrl), emailNative = Host.NativeString (email);
+		std.basic_string url = Host.NativeString (SignInUrl), urlResponse = Host.NativeString (ResponseUrl), emailNative = Host.NativeString (email);
 		LoginHandler loginHandler = new LoginHandler ();
 		using (BIMxLogin.ManagedCommon.NativeReference parentWindow = BIMxLogin.ManagedCommon.ConvertObjectToVoidPtr (parent))
 			return LoginHandler.DoUnifiedLogin (&loginHandler, parent == null ? null : parentWindow.ptr, &url, &urlResponse, &emailNative);
@@ -58,7 +58,7 @@ public unsafe class SignInTests
 	[Fact]
 	public void EmailIsAppendedEncodedAndLeftOffWhenEmpty ()
 	{
-		std.h url = Host.NativeString (SignInUrl), none = Host.NativeString (""), email = Host.NativeString ("a+b@example.com");
+		std.basic_string url = Host.NativeString (SignInUrl), none = Host.NativeString (""), email = Host.NativeString ("a+b@example.com");
 		Assert.Equal (SignInUrl + "&EmailAddress=a%2bb%40example.com", new DoUnifiedLoginHandler (null, &url, &none, &email).GetFinalURL ());
 		Assert.Equal (SignInUrl, new DoUnifiedLoginHandler (null, &url, &none, &none).GetFinalURL ());
 	}
