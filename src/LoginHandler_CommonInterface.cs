@@ -48,8 +48,7 @@ namespace BIMxLogin
 					Module1.VectorResize (data, (ulong)size);
 					IntPtr dataPtr = new IntPtr (Module1.VectorAt (data, 0));
 					Marshal.Copy (imgArr, 0, dataPtr, (int)Module1.VectorSize (data));
-				} catch (Exception ex) {
-					string errMsg = ex.Message;
+				} catch (Exception) {
 					Module1.VectorClear (data);
 				}
 			}
@@ -328,10 +327,8 @@ namespace BIMxLogin
 			// The window shrinks to its own border plus a 250x85 client area for the spinner,
 			// keeping the old centre. Example: Bounds 1100x804 with ClientSize 1084x765 gives
 			// width 16+250=266 and height 39+85=124, so x = X + (1100-266)/2 = X+417.
-			int diffW = this.Bounds.Width - ClientSize.Width + 250;		// for the progress spinner with margins 
-			int diffH = this.Bounds.Height - ClientSize.Height + 85;
-			int width = diffW;
-			int height = diffH;
+			int width = this.Bounds.Width - ClientSize.Width + 250;		// for the progress spinner with margins 
+			int height = this.Bounds.Height - ClientSize.Height + 85;
 			int x = this.Bounds.X + (this.Bounds.Width - width) / 2;
 			int y = this.Bounds.Y + (this.Bounds.Height - height) / 2;
 			this.Location = new System.Drawing.Point (x, y);
