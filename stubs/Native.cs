@@ -2,7 +2,8 @@
 // (Module1) that the managed code calls, and the std::string (std.basic_string) and
 // std::vector<unsigned char> (std.vector) that it hands over. No native code can be had in this build,
 // so this is plain C#; the bytes are kept in unmanaged memory (Marshal.AllocHGlobal) so that the
-// addresses the helpers copy to and from stay valid. The three cache functions act on BrowserStore, the stand-in browser's store.
+// addresses the helpers copy to and from stay valid. The three cache functions act on BrowserStore,
+// the stand-in browser's store.
 using System;
 using System.Runtime.InteropServices;
 
